@@ -91,7 +91,7 @@ namespace SystemTrayApp
                                     var result = false;
                                     AztecControl.StartAcquire(command_string[1], command_string[2], Convert.ToInt16(command_string[3][0]));             
                                    
-                                    data = data.Substring(data.IndexOf(command_string.Last()) + command_string.Last().Length);
+                                    data = data.Substring(data.LastIndexOf(command_string.Last()) + command_string.Last().Length);
 
                                     var responseData = new byte[1];
                                     responseData[0] = Convert.ToByte(result);
