@@ -83,6 +83,8 @@ public class CommandServerTests
             Send(stream, "CM_StartAcquire,Site 1,Map A,1");
             Assert.Equal("\0Re_AcqStarted", Receive(stream, "Re_AcqStarted"));
             Send(stream, "CM_StopAcquire");
+            // What was on its way as the command was sent may still come; then nothing more.
+            Assert.DoesNotContain("Re_AcqFinished", Receive(stream, null, 500));
             Assert.Equal("", Receive(stream, null, 1500));
         });
     }
