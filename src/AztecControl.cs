@@ -25,7 +25,7 @@ namespace SystemTrayApp
         public string SiteName { get; set; }
         
 
-        public static void StartAcquire(string site_name, string acquisition_name, int type)
+        public static bool StartAcquire(string site_name, string acquisition_name, int type)
         {
             try
             {
@@ -43,12 +43,14 @@ namespace SystemTrayApp
                 if ((type & 0x04)>0) s_client.AcquisitionType |= AcquisitionType.SEM;
                 
                 s_client.StartAcquisition(acquisition_name);
+                return true;
             }
             catch (Exception e)
             {
                  System.Diagnostics.Debug.WriteLine("AztecRemote -- " + e.ToString());
                  byte[] msg = Encoding.ASCII.GetBytes(e.ToString());
                  ThreadServer.stream.Write(msg, 0, msg.Length);
+                 return false;
             }
             finally
             {
@@ -88,7 +90,7 @@ namespace SystemTrayApp
             {
                 System.Diagnostics.Debug.WriteLine("AztecRemote -- " + ex.ToString());
                 byte[] msg = Encoding.ASCII.GetBytes(ex.ToString());
-                ThreadServer.stream.Write(msg, 0, msg.Length);
+                if (!(ex is System.IO.IOException || ex is ObjectDisposedException)) ThreadServer.stream.Write(msg, 0, msg.Length);
             }
             finally
             {
@@ -107,7 +109,7 @@ namespace SystemTrayApp
             {
                 System.Diagnostics.Debug.WriteLine("AztecRemote -- " + ex.ToString());
                 byte[] msg = Encoding.ASCII.GetBytes(ex.ToString());
-                ThreadServer.stream.Write(msg, 0, msg.Length);
+                if (!(ex is System.IO.IOException || ex is ObjectDisposedException)) ThreadServer.stream.Write(msg, 0, msg.Length);
             }
             finally
             {
@@ -181,7 +183,7 @@ namespace SystemTrayApp
             {
                 System.Diagnostics.Debug.WriteLine("AztecRemote -- " + ex.ToString());
                 byte[] msg = Encoding.ASCII.GetBytes(ex.ToString());
-                ThreadServer.stream.Write(msg, 0, msg.Length);
+                if (!(ex is System.IO.IOException || ex is ObjectDisposedException)) ThreadServer.stream.Write(msg, 0, msg.Length);
             }
             finally
             {

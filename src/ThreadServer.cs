@@ -89,7 +89,7 @@ namespace SystemTrayApp
                                     foreach (string cs in command_string) System.Diagnostics.Debug.WriteLine(cs);
 
                                     var result = false;
-                                    AztecControl.StartAcquire(command_string[1], command_string[2], Convert.ToInt16(command_string[3][0]));             
+                                    result = AztecControl.StartAcquire(command_string[1], command_string[2], Convert.ToInt16(command_string[3][0]));             
                                    
                                     data = data.Substring(data.LastIndexOf(command_string.Last()) + command_string.Last().Length);
 

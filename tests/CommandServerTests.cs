@@ -60,7 +60,7 @@ public class CommandServerTests
         WithServer(stream =>
         {
             Send(stream, "CM_StartAcquire,Site 1,Map A,1");
-            Assert.Matches("^\0Re_AcqStarted(Re_AcqProgress\\d+)+Re_AcqFinished, completed$",
+            Assert.Matches("^\u0001Re_AcqStarted(Re_AcqProgress\\d+)+Re_AcqFinished, completed$",
                 Receive(stream, "Re_AcqFinished, completed") + Receive(stream, "UnknownCommand", 300));
         });
     }
@@ -71,8 +71,31 @@ public class CommandServerTests
         WithServer(stream =>
         {
             Send(stream, "CM_StartAcquire,Site 1,Map A,0");
-            Assert.Equal("\0Re_AcqFinished, error", Receive(stream, "Re_AcqFinished"));
+            Assert.Equal("\u0001Re_AcqFinished, error", Receive(stream, "Re_AcqFinished"));
         });
+    }
+
+    [Fact]
+    public void StartAcquire_ClientGoneMidway_LeavesNothingUnhandled()
+    {
+        Exception unhandled = null;
+        UnhandledExceptionEventHandler record = (sender, e) => unhandled = (Exception)e.ExceptionObject;
+        AppDomain.CurrentDomain.UnhandledException += record;
+        try
+        {
+            WithServer(stream =>
+            {
+                Send(stream, "CM_StartAcquire,Site 1,Map A,1");
+                Receive(stream, "Re_AcqStarted");
+                stream.Close();
+                Thread.Sleep(1500);
+            });
+        }
+        finally
+        {
+            AppDomain.CurrentDomain.UnhandledException -= record;
+        }
+        Assert.Null(unhandled);
     }
 
     [Fact]
@@ -81,7 +104,7 @@ public class CommandServerTests
         WithServer(stream =>
         {
             Send(stream, "CM_StartAcquire,Site 1,Map A,1");
-            Assert.Equal("\0Re_AcqStarted", Receive(stream, "Re_AcqStarted"));
+            Assert.Equal("\u0001Re_AcqStarted", Receive(stream, "Re_AcqStarted"));
             Send(stream, "CM_StopAcquire");
             // What was on its way as the command was sent may still come; then nothing more.
             Assert.DoesNotContain("Re_AcqFinished", Receive(stream, null, 500));
