@@ -88,8 +88,7 @@ namespace SystemTrayApp
                                     string[] command_string = data.Split(delimiter);
                                     foreach (string cs in command_string) System.Diagnostics.Debug.WriteLine(cs);
 
-                                    var result = false;
-                                    result = AztecControl.StartAcquire(command_string[1], command_string[2], Convert.ToInt16(command_string[3][0]));             
+                                    var result = AztecControl.StartAcquire(command_string[1], command_string[2], Convert.ToInt16(command_string[3][0]));             
                                    
                                     data = data.Substring(data.LastIndexOf(command_string.Last()) + command_string.Last().Length);
 
