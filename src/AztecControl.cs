@@ -12,7 +12,7 @@ namespace SystemTrayApp
         static string ipaddress_str = "127.0.0.1:22201";
 
         const string ReturnProgressStr = "Re_AcqProgress";
-        const string RetrunAcqFinishedStr = "Re_AcqFinished";
+        const string ReturnAcqFinishedStr = "Re_AcqFinished";
         const string ReturnAcqStartedStr = "Re_AcqStarted";
        
 
@@ -34,7 +34,7 @@ namespace SystemTrayApp
 
                 s_client.Starting += OnAcquisitionStarting;
                 s_client.Finished += OnAcquisitionFinished;
-                s_client.ProgressChanged += OnPorgressChanged;
+                s_client.ProgressChanged += OnProgressChanged;
 
                 s_client.SiteName = site_name;
                 s_client.AcquisitionType = AcquisitionType.None;
@@ -79,7 +79,7 @@ namespace SystemTrayApp
             }
         }
 
-        private static void OnPorgressChanged(object sender, ExperimentProgressEventArgs e)
+        private static void OnProgressChanged(object sender, ExperimentProgressEventArgs e)
         {
             try
             {
