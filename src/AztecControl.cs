@@ -158,20 +158,20 @@ namespace SystemTrayApp
                 {
                     case AcquisitionState.Done:
                         {    
-                            byte[] msg = Encoding.ASCII.GetBytes("Re_AcqFinished, completed");
+                            byte[] msg = Encoding.ASCII.GetBytes(ReturnAcqFinishedStr + ", completed");
                             ThreadServer.stream.Write(msg, 0, msg.Length);
                         }
                         break;
                     case AcquisitionState.Error:
                         {
-                            byte[] msg = Encoding.ASCII.GetBytes("Re_AcqFinished, error");
+                            byte[] msg = Encoding.ASCII.GetBytes(ReturnAcqFinishedStr + ", error");
                             ThreadServer.stream.Write(msg, 0, msg.Length);
                         }
                         break;
                     case AcquisitionState.Undefined:
                     default:
                         {
-                            byte[] msg = Encoding.ASCII.GetBytes("Re_AcqFinished, unknown");
+                            byte[] msg = Encoding.ASCII.GetBytes(ReturnAcqFinishedStr + ", unknown");
                             ThreadServer.stream.Write(msg, 0, msg.Length);
                         }
                         break;
